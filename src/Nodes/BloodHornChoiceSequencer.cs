@@ -25,6 +25,26 @@ internal abstract class BloodHornChoiceSequencer : CustomCardChoiceNodeSequencer
         TableRuleBook.Instance.SetOnBoard(true);
     }
 
+    /// <summary>摆出一排排可选的卡，等玩家点中一张。</summary>
+    protected IEnumerator ChooseFrom(List<CardInfo> cards)
+    {
+        for (int i = 0; i < cards.Count; i++)
+        {
+            // Rows of PER_ROW are centred across the table; each later row sits Z_SPACING further
+            // back.
+            int row = i / PER_ROW;
+            int inRow = Mathf.Min(PER_ROW, cards.Count - row * PER_ROW);
+            SelectableCard card = UnityEngine.Object.Instantiate(selectableCardPrefab).GetComponent<SelectableCard>();
+            card.transform.position = new Vector3((i % PER_ROW - (inRow - 1) / 2f) * X_SPACING, LAYOUT_HEIGHT, -row * Z_SPACING);
+            card.Initialize(cards[i], c => Select(c.Info), OnCardFlipped, OnCardInspected);
+            selectableCards.Add(card);
+        }
+        SetCollidersEnabled(true);
+        // picked is left as it is afterwards; the callers clear it themselves.
+        while (picked == null) yield return null;
+        ClearSpawned();
+    }
+
     protected void Select(CardInfo info)
     {
         // Only the first pick counts. Colliders are disabled before the assignment so that further
