@@ -36,7 +36,7 @@ internal static class Game
     }
 
     internal static CardInfo DeckCard(string name) => RunState.DeckList.Find(c => c.name == name);
-    internal static PlayableCard At(string slot) => Host.Slot(slot).Card;
+    internal static PlayableCard At(string slot) => Example.Host.Slot(slot).Card;
 
     /// <summary>Gives a deck card more sigils, as the plug-in's nodes do.</summary>
     internal static CardInfo WithSigils(string name, params Ability[] abilities)
