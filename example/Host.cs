@@ -195,12 +195,14 @@ public class Host
         Console.WriteLine($"battle begins; side deck: {Singleton<CardDrawPiles>.Instance.SideDeck.Count} cards");
     }
 
+    /// <summary>Plays a deck card from the draw pile or the hand.</summary>
     private static void Play(string name, CardSlot slot)
     {
-        CardInfo card = RunState.DeckList.Find(c => c.name == name) ?? throw new ArgumentException("no " + name + " in the deck");
+        List<CardInfo> pile = Singleton<CardDrawPiles>.Instance.Deck, hand = Singleton<CardSpawner>.Instance.Hand;
+        CardInfo card = pile.Concat(hand).FirstOrDefault(c => c.name == name) ?? throw new ArgumentException("no " + name + " to play");
         if (slot.Card != null) throw new ArgumentException("the slot is taken");
-        Singleton<CardDrawPiles>.Instance.Deck.Remove(card);
-        Singleton<CardSpawner>.Instance.Hand.Remove(card);
+        pile.Remove(card);
+        hand.Remove(card);
         Start(Singleton<BoardManager>.Instance.CreateCardInSlot(card, slot));
     }
 
