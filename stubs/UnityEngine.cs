@@ -49,7 +49,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public class Transform
@@ -176,7 +175,6 @@ namespace UnityEngine
         private static readonly List<Coroutine> running = new List<Coroutine>();
 
         public static float Time { get; private set; }
-        public static int Running => running.Count;
 
         internal static Coroutine Start(IEnumerator routine)
         {
@@ -273,8 +271,8 @@ namespace UnityEngine
         public static float value => (float)rng.NextDouble();
     }
 
-    public enum TextureFormat { RGBA32 = 4 }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureFormat { RGBA32 }
+    public enum FilterMode { Bilinear }
 
     public class Texture2D : Object
     {

@@ -144,10 +144,7 @@ namespace DiskCardGame
         protected IEnumerator PreSuccessfulTriggerSequence() { yield break; }
     }
 
-    public class SpecialCardBehaviour : MonoBehaviour
-    {
-        public PlayableCard Card => GetComponent<PlayableCard>();
-    }
+    public class SpecialCardBehaviour : MonoBehaviour { }
 
     public class CardSpawner : Singleton<CardSpawner>
     {

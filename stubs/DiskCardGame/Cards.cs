@@ -9,7 +9,7 @@ namespace DiskCardGame
 {
     // Only the members the plug-in names; numbers it casts, such as (Ability)14, stay unnamed.
     public enum Ability { None = 0, DrawRabbits = 106, MadeOfStone, DrawCopy, Reach, Sharp, Deathtouch }
-    public enum SpecialTriggeredAbility { None = 0, TalkingCardChooser = 1 }
+    public enum SpecialTriggeredAbility { TalkingCardChooser = 1 }
     public enum Trait { Pelt = 1, Terrain, Uncuttable }
     public enum Tribe { Squirrel = 1, Canine, Hooved, Insect }
     public enum CardTemple { Nature }

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace DiskCardGame
 {
-    public enum View { Default = 0, Board = 1 }
+    public enum View { Board = 1 }
     public enum ViewLockState { Locked, Unlocked }
     public enum Emotion { Neutral }
 
