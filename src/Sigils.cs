@@ -177,7 +177,9 @@ internal class UndyingBugAbility : AbilityBehaviour
         List<Ability> abilities = new List<Ability>(ModState.GetBaseAbilities(revived));
         // List.Remove drops only one instance. A card carrying this sigil twice therefore comes
         // back still holding one, and can revive again.
-        abilities.Remove(SigilDefinitions.UndyingBug);
+        // A sigil that a mod gave, as the mirror shard gives its sigils, is dropped from that mod.
+        if (!abilities.Remove(SigilDefinitions.UndyingBug))
+            revived.Mods.Find(m => m.abilities != null && m.abilities.Contains(SigilDefinitions.UndyingBug))?.abilities.Remove(SigilDefinitions.UndyingBug);
         ModState.SetBaseAbilities(revived, abilities);
         ModState.DisplayedNameField.SetValue(revived, Card.Info.DisplayedNameLocalized + "（残躯）");
         ModState.DisplayedNameLocIdField.SetValue(revived, string.Empty);
@@ -214,7 +216,9 @@ internal class EndlessLifeAbility : AbilityBehaviour
         CardSlot slot = Card.Slot;
         CardInfo copy = (CardInfo)Card.Info.Clone();
         List<Ability> abilities = new List<Ability>(ModState.GetBaseAbilities(copy));
-        abilities.Remove(SigilDefinitions.EndlessLife);
+        // A sigil that a mod gave, as the mirror shard gives its sigils, is dropped from that mod.
+        if (!abilities.Remove(SigilDefinitions.EndlessLife))
+            copy.Mods.Find(m => m.abilities != null && m.abilities.Contains(SigilDefinitions.EndlessLife))?.abilities.Remove(SigilDefinitions.EndlessLife);
         ModState.SetBaseAbilities(copy, abilities);
         ModState.DisplayedNameField.SetValue(copy, Card.Info.DisplayedNameLocalized + "（余烬）");
         ModState.DisplayedNameLocIdField.SetValue(copy, string.Empty);

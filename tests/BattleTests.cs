@@ -53,6 +53,12 @@ public class BattleTests
         Assert.Equal(revivedName, Game.At("p0").Info.DisplayedNameLocalized);
         Assert.Empty(Game.At("p0").Info.Abilities);
 
+        // Given by a mod, as the mirror shard gives it, the sigil is gone from the revived card too.
+        Game.Do("run Wolf");
+        Game.WithSigils("Wolf", ability);
+        Game.Do("battle", "play Wolf 0", "kill p0");
+        Assert.Empty(Game.At("p0").Info.Abilities);
+
         Game.Do("battle", "play Stoat 0", "sacrifice p0");
         Assert.Null(Game.At("p0"));
     }
