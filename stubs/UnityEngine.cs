@@ -152,6 +152,8 @@ namespace UnityEngine
                 while (stack.Count > 0)
                 {
                     IEnumerator top = stack.Peek();
+                    // A null routine, such as a call that a Harmony prefix skipped, counts as a frame.
+                    if (top == null) { stack.Pop(); return; }
                     if (!top.MoveNext()) { stack.Pop(); continue; }
                     // A yielded routine runs to its end first; a wait sleeps in simulated time;
                     // anything else, null included, waits one frame.

@@ -19,11 +19,16 @@ internal static class Game
         Host = host;
     }
 
-    /// <summary>Plays the commands as the example does, and returns what they printed.</summary>
-    internal static string Do(params string[] commands) => Capture(() =>
+    /// <summary>Plays the commands as the example does, and returns what they printed; no coroutine may fail.</summary>
+    internal static string Do(params string[] commands)
     {
-        foreach (string command in commands) Host.Do(command);
-    });
+        string output = Capture(() =>
+        {
+            foreach (string command in commands) Host.Do(command);
+        });
+        Assert.DoesNotContain("coroutine failed", output);
+        return output;
+    }
 
     private static string Capture(Action action)
     {
