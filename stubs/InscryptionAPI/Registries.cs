@@ -12,11 +12,9 @@ namespace InscryptionAPI.Pelts
     {
         public class PeltData
         {
-            public string pluginGuid;
             public CardInfo peltCard;
             public Func<List<CardInfo>> cardChoices;
             public int buyPrice;
-            public int extraAbilitiesToAdd;
             public int choicesOffered;
             public string tierName;
         }
@@ -29,8 +27,8 @@ namespace InscryptionAPI.Pelts
         {
             var data = new PeltData
             {
-                pluginGuid = pluginGuid, peltCard = peltCard, cardChoices = cardChoices, buyPrice = buyPrice,
-                extraAbilitiesToAdd = extraAbilitiesToAdd, choicesOffered = choicesOffered, tierName = peltCard.name
+                peltCard = peltCard, cardChoices = cardChoices, buyPrice = buyPrice, choicesOffered = choicesOffered,
+                tierName = peltCard.name
             };
             AllNewPelts.Add(data);
             return data;
@@ -99,11 +97,8 @@ namespace InscryptionAPI.Nodes
     {
         public class Node
         {
-            public string guid;
             public string name;
-            public GenerationType generationType;
             public Type sequencerType;
-            public List<Texture2D> icons;
             public List<NodeData.SelectionCondition> prerequisites;
             public List<NodeData.SelectionCondition> conditions;
         }
@@ -118,8 +113,7 @@ namespace InscryptionAPI.Nodes
         {
             var node = new Node
             {
-                guid = guid, name = name, generationType = generationType, sequencerType = sequencerType, icons = icons,
-                prerequisites = prerequisites, conditions = conditions
+                name = name, sequencerType = sequencerType, prerequisites = prerequisites, conditions = conditions
             };
             NewNodes.Add(node);
             return node;
