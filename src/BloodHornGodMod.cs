@@ -544,6 +544,8 @@ namespace BloodHornGodMod
                 return;
             }
             CardInfo echo = (CardInfo)source.Clone();
+            // The clone's mods keep no stat adjustments, so the halved base is what the echo shows.
+            foreach (CardModificationInfo mod in echo.Mods) { mod.attackAdjustment = 0; mod.healthAdjustment = 0; }
             // Integer halving rounds down, with a floor of 1. Example: 5/3 gives 2/1, and 1/1
             // stays 1/1 instead of dropping to 0/0.
             int echoAttack = Mathf.Max(1, source.Attack / 2);

@@ -139,9 +139,9 @@ internal class GhoulAbility : AbilityBehaviour
 
     public override bool RespondsToOtherCardDie(PlayableCard card, CardSlot deathSlot, bool fromCombat, PlayableCard killer)
     {
-        // This fires only for opponent deaths and only while this card is damaged, so at full
-        // health no trigger sequence plays.
-        return card != null && card.OpponentCard && Card != null && !Card.Dead && Card.Health < Card.MaxHealth;
+        // This fires only for deaths on the other side from this card and only while this card is
+        // damaged, so at full health no trigger sequence plays.
+        return card != null && Card != null && card.OpponentCard != Card.OpponentCard && !Card.Dead && Card.Health < Card.MaxHealth;
     }
 
     public override IEnumerator OnOtherCardDie(PlayableCard card, CardSlot deathSlot, bool fromCombat, PlayableCard killer)

@@ -39,6 +39,17 @@ public class BattleTests
         Assert.Equal(1, Game.At("p0").Health);
         Game.Do("kill o0");
         Assert.Equal(2, Game.At("p0").Health);
+
+        // On the opponent's side, its enemies are the player's cards.
+        CardInfo wolf = CardLoader.GetCardByName("Wolf");
+        wolf.Mods.Add(new CardModificationInfo { abilities = { SigilDefinitions.Ghoul } });
+        BoardManager board = Singleton<BoardManager>.Instance;
+        Game.Do("battle", "play Stoat 1", "enemy Bullfrog 1");
+        board.StartCoroutine(board.CreateCardInSlot(wolf, Host.Slot("o0")));
+        Game.Do("hit o0 1", "kill o1");
+        Assert.Equal(1, Game.At("o0").Health);
+        Game.Do("kill p1");
+        Assert.Equal(2, Game.At("o0").Health);
     }
 
     [Theory]
@@ -145,6 +156,12 @@ public class BattleTests
         Assert.Equal("Stoat", Game.At("o1").Info.name);
         Game.Do("battle", "enemy Wolf 0");
         Assert.Equal("Wolf", Game.At("o0").Info.name);
+
+        // A sacrifice is not a kill: the guard waits for the first card killed.
+        Game.Do("run Stoat Wolf", "node MemoryMirror", "pick 2");
+        Game.Do("battle", "play Stoat 1", "play Wolf 0", "sacrifice p1", "kill p0", "enemy Wolf 0", "enemy Stoat 1");
+        Assert.Null(Game.At("o0"));
+        Assert.Equal("Stoat", Game.At("o1").Info.name);
 
         // A guard that no death used is gone after its one battle.
         Game.Do("run Stoat Wolf", "node MemoryMirror", "pick 2", "battle", "battle", "play Wolf 0", "kill p0", "enemy Wolf 0");

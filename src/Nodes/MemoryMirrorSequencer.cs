@@ -97,7 +97,7 @@ internal class MemoryMirrorSequencer : BloodHornChoiceSequencer
         yield return ChooseFrom(first);
 
         // The refusal is checked before the null pick, and it grants the guard.
-        if (picked == refuse)
+        if (refuse != null && picked == refuse)
         {
             picked = null;
             ModState.GrantHeartGuard();
@@ -123,7 +123,7 @@ internal class MemoryMirrorSequencer : BloodHornChoiceSequencer
         }
         yield return ChooseFrom(rest);
 
-        if (picked == refuse)
+        if (refuse != null && picked == refuse)
         {
             picked = null;
             ModState.GrantHeartGuard();

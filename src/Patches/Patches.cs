@@ -76,8 +76,8 @@ internal static class DeathEffectsPatch
     {
         if (__instance == null || __instance.Info == null) return;
 
-        // 心防：记下第一张死去的己方卡，并拦截敌方随后对它的复制
-        if (ModState.HeartGuardPending && __instance.Slot != null && __instance.Slot.IsPlayerSlot)
+        // 心防：记下第一张被击杀（非献祭）的己方卡，并拦截敌方随后对它的复制
+        if (ModState.HeartGuardPending && !wasSacrifice && __instance.Slot != null && __instance.Slot.IsPlayerSlot)
         {
             ModState.HeartGuardPending = false;
             ModState.HeartGuardCard = __instance.Info;
