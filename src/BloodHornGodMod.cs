@@ -41,7 +41,7 @@ namespace BloodHornGodMod
 
         private static void CreatePelt()
         {
-            BloodHornPelt = CardManager.New("BloodHornGodMod", "BloodHornPelt",
+            BloodHornPelt = CardManager.New(Plugin.CARD_PREFIX, "BloodHornPelt",
                 "血角猎皮", 1, 8,
                 "一张泛着暗红光泽的猎皮，指甲划过会留下白痕。\n毛皮商愿为它付出神明的底牌。");
             BloodHornPelt.SetCost(0, 0);
@@ -57,7 +57,7 @@ namespace BloodHornGodMod
         private static void CreateGodCards()
         {
             // ---- 蟑螂神：1/1，骨币 5，丰产之巢/不死之虫/食尸鬼 ----
-            CockroachGod = CardManager.New("BloodHornGodMod", "CockroachGod",
+            CockroachGod = CardManager.New(Plugin.CARD_PREFIX, "CockroachGod",
                 "蟑螂神", 1, 1,
                 "踩死一只，还有一只。它的巢、它的粮、它的不死，缺一不可。");
             CockroachGod.SetCost(0, 5);
@@ -69,7 +69,7 @@ namespace BloodHornGodMod
             LogInfo("蟑螂神：1/1，骨币 5，丰产之巢/不死之虫/食尸鬼。");
 
             // ---- 狼王：1/3，鲜血 4，六印记 ----
-            WolfKing = CardManager.New("BloodHornGodMod", "WolfKing",
+            WolfKing = CardManager.New(Plugin.CARD_PREFIX, "WolfKing",
                 "狼王", 1, 3,
                 "万狼之王。统领群狼，筑坝守疆，生生不息。");
             WolfKing.SetCost(4, 0);
@@ -82,7 +82,7 @@ namespace BloodHornGodMod
             LogInfo("狼王：1/3，鲜血 4，六印记。");
 
             // ---- 鼹鼠神：0/10，鲜血 4，高跳/丰产之巢/不死之虫/尖刺铠甲/死神之触 ----
-            MoleGod = CardManager.New("BloodHornGodMod", "MoleGod",
+            MoleGod = CardManager.New(Plugin.CARD_PREFIX, "MoleGod",
                 "鼹鼠神", 0, 10,
                 "大地之盾。以血肉筑起不可逾越的防线。");
             MoleGod.SetCost(4, 0);
@@ -643,13 +643,13 @@ namespace BloodHornGodMod
     }
 
     // ==================== 插件入口 ====================
-    [BepInPlugin("com.inscryptionmod.bloodhorngod", "BloodHornGodMod", "1.1.0")]
+    [BepInPlugin(GUID, MOD_NAME, VERSION)]
     [BepInDependency("cyantist.inscryption.api", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// This must stay equal to the BepInPlugin id; the same string is used as the Harmony id
-        /// and as the pelt and item owner.
+        /// The BepInPlugin id; the same string is used as the Harmony id and as the owner of the
+        /// sigils, pelt, item and nodes.
         /// </summary>
         public const string GUID = "com.inscryptionmod.bloodhorngod";
         public const string MOD_NAME = "BloodHornGodMod";
@@ -662,12 +662,12 @@ namespace BloodHornGodMod
 
         internal static void LogInfo(string message)
         {
-            if (Logger != null) Logger.LogInfo($"[BloodHornGodMod] {message}");
+            if (Logger != null) Logger.LogInfo($"[{MOD_NAME}] {message}");
         }
 
         internal static void LogWarning(string message)
         {
-            if (Logger != null) Logger.LogWarning($"[BloodHornGodMod] {message}");
+            if (Logger != null) Logger.LogWarning($"[{MOD_NAME}] {message}");
         }
 
         private void Awake()

@@ -41,7 +41,7 @@ internal static class SigilDefinitions
             typeof(TalkingStinkbugAbility), "Sigil_FertileBrood.png", 1);
         TalkingWolf = Add("TalkingWolf", "猎手的礼物", "入场时：抽两张牌。",
             typeof(TalkingWolfAbility), "Sigil_FertileBrood.png", 1);
-        Corrupted = SpecialTriggeredAbilityManager.Add("com.inscryptionmod.bloodhorngod", "CorruptedData",
+        Corrupted = SpecialTriggeredAbilityManager.Add(Plugin.GUID, "CorruptedData",
             typeof(CorruptedMarkerBehaviour)).Id;
         // The log shows only the first five ids; the gift sigils and Corrupted are left out.
         Plugin.LogInfo($"印记注册完成：{(int)FertileBrood}/{(int)Ghoul}/{(int)UndyingBug}/{(int)EndlessLife}/{(int)Fragile}");
@@ -54,7 +54,7 @@ internal static class SigilDefinitions
         // as long as that one file loads.
         Texture2D icon = CardDefinitions.LoadTexture(iconFile);
         Texture2D fallback = CardDefinitions.LoadTexture("Sigil_UndyingBug.png");
-        AbilityInfo info = AbilityManager.New("com.inscryptionmod.bloodhorngod", key, description, behaviour,
+        AbilityInfo info = AbilityManager.New(Plugin.GUID, key, description, behaviour,
             icon != null ? icon : fallback);
         // Part1Rulebook makes the sigil appear in the rulebook. The rulebook shows displayName,
         // while key stays the internal name.

@@ -57,7 +57,7 @@ internal class ChaoticDataSequencer : BloodHornChoiceSequencer
 
     public override IEnumerator DoCustomSequence(CustomSpecialNodeData node)
     {
-        ModState.MarkNodeUsed("ChaoticData");
+        ModState.MarkNodeUsed(NodeDefinitions.CHAOTIC_DATA);
         TextDisplayer text = Singleton<TextDisplayer>.Instance;
         OpenAltar();
 
@@ -130,7 +130,7 @@ internal class ChaoticDataSequencer : BloodHornChoiceSequencer
                     continue;
                 }
                 // 模组自己的牌不当底牌
-                if (candidate.name.StartsWith("BloodHornGodMod"))
+                if (candidate.name.StartsWith(Plugin.CARD_PREFIX))
                 {
                     continue;
                 }

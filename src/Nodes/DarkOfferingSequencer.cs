@@ -12,7 +12,7 @@ namespace BloodHornGodMod.Nodes;
 internal class DarkOfferingSequencer : BloodHornChoiceSequencer
 {
     // 石槽里松鼠的总数。
-    private const int SIDE_DECK_SQUIRRELS = 10;
+    internal const int SIDE_DECK_SQUIRRELS = 10;
 
     protected override string TagName => "黑暗奉献";
 
@@ -20,7 +20,7 @@ internal class DarkOfferingSequencer : BloodHornChoiceSequencer
     {
         // The node is marked used before any early exit, so an empty trough or a cancelled choice
         // still uses it up.
-        ModState.MarkNodeUsed("DarkOffering");
+        ModState.MarkNodeUsed(NodeDefinitions.DARK_OFFERING);
         TextDisplayer text = Singleton<TextDisplayer>.Instance;
         OpenAltar();
 

@@ -72,7 +72,7 @@ internal class MemoryMirrorSequencer : BloodHornChoiceSequencer
     public override IEnumerator DoCustomSequence(CustomSpecialNodeData node)
     {
         // Marked used even when there are fewer than two vessels and nothing happens.
-        ModState.MarkNodeUsed("MemoryMirror");
+        ModState.MarkNodeUsed(NodeDefinitions.MEMORY_MIRROR);
         TextDisplayer text = Singleton<TextDisplayer>.Instance;
         List<CardInfo> vessels = ModState.DeckVessels();
         Log("可选卡牌 " + vessels.Count);

@@ -20,7 +20,7 @@ namespace BloodHornGodMod.Nodes
                 delegate {
                     // Once ten or more squirrels have been removed, the offering is never
                     // eligible.
-                    if (ModState.SquirrelsRemoved >= 10) return false;
+                    if (ModState.SquirrelsRemoved >= DarkOfferingSequencer.SIDE_DECK_SQUIRRELS) return false;
                     var run = RunState.Run;
                     // A missing run or deck counts as ineligible, not as an error.
                     return run != null && run.playerDeck != null && run.playerDeck.Cards.Count > 0;
@@ -50,7 +50,7 @@ namespace BloodHornGodMod.Nodes
             var list = new List<NodeData.SelectionCondition> { cond };
 
             NewNodeManager.New(
-                "com.inscryptionmod.bloodhorngod",
+                Plugin.GUID,
                 key,
                 GenerationType.SpecialEvent,
                 sequencerType,
