@@ -17,6 +17,7 @@ using InscryptionAPI.Pelts.Extensions;
 using InscryptionAPI.Encounters;
 using InscryptionAPI.Items;
 using InscryptionAPI.Items.Extensions;
+using BloodHornGodMod.Nodes;
 
 namespace BloodHornGodMod
 {
@@ -303,8 +304,7 @@ namespace BloodHornGodMod
             {
                 if (Camera.main == null) return null;
                 Ray ray = Camera.main.ScreenPointToRay(Input.mousePosition);
-                RaycastHit hit;
-                if (Physics.Raycast(ray, out hit, 100f))
+                if (Physics.Raycast(ray, out RaycastHit hit, 100f))
                 {
                     var card = hit.collider.GetComponentInParent<PlayableCard>();
                     // Only cards that sit in a player slot count; hand cards and opponent cards
@@ -486,7 +486,7 @@ namespace BloodHornGodMod
             object raw = AbilitiesField.GetValue(card);
             // This returns the card's own list, not a copy, so changing the result changes the
             // card. The empty fallback list is not attached to the card.
-            if (raw is List<Ability>) return (List<Ability>)raw;
+            if (raw is List<Ability> list) return list;
             return new List<Ability>();
         }
 
@@ -620,11 +620,7 @@ namespace BloodHornGodMod
             {
                 foreach (NodeData prev in previousNodes)
                 {
-                    if (prev is CustomSpecialNodeData)
-                    {
-                        var customNode = (CustomSpecialNodeData)prev;
-                        if (customNode.name == key) return false;
-                    }
+                    if (prev is CustomSpecialNodeData customNode && customNode.name == key) return false;
                 }
             }
 
@@ -657,7 +653,7 @@ namespace BloodHornGodMod
         internal const string CARD_PREFIX = "BloodHornGodMod";
 
         internal static Plugin Instance;
-        internal static BepInEx.Logging.ManualLogSource Logger;
+        internal static new BepInEx.Logging.ManualLogSource Logger;
         internal static Harmony HarmonyInstance;
 
         internal static void LogInfo(string message)
@@ -681,7 +677,7 @@ namespace BloodHornGodMod
             SigilDefinitions.Register();
             CardDefinitions.Register();
             MirrorShardItem.Register();
-            BloodHornGodMod.Nodes.NodeDefinitions.Register();
+            NodeDefinitions.Register();
 
             HarmonyInstance = new Harmony(GUID);
             // Patches are applied only after all cards, items and nodes are registered.

@@ -15,7 +15,7 @@ internal abstract class BloodHornChoiceSequencer : CustomCardChoiceNodeSequencer
     private const float Z_SPACING = 2f;
     private const float LAYOUT_HEIGHT = 5.01f;
 
-    protected DiskCardGame.CardInfo picked;
+    protected CardInfo picked;
     protected abstract string TagName { get; }
 
     /// <summary>切换视角并把规则书摆上桌面。</summary>
