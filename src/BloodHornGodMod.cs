@@ -512,7 +512,7 @@ namespace BloodHornGodMod
         }
 
         /// <summary>记忆交换：两张牌互换当前的印记与攻击/生命。</summary>
-        internal static void SwapEverything(CardInfo a, CardInfo b)
+        internal static void SwapStatsAndSigils(CardInfo a, CardInfo b)
         {
             // Values are read before any mods are stripped, because Attack, Health and Abilities
             // include mod adjustments; the lists are copied so clearing mods cannot change them.
@@ -584,7 +584,7 @@ namespace BloodHornGodMod
             }
         }
 
-        internal static string RandomMirrorCostName(int index)
+        internal static string MirrorCostName(int index)
         {
             switch (index)
             {

@@ -210,13 +210,13 @@ internal class ChaoticDataSequencer : BloodHornChoiceSequencer
 
         // The card is not in the deck yet, so sigils go straight onto its Mods instead of through
         // ModifyCard.
-        CardModificationInfo link = new CardModificationInfo();
-        link.abilities = new List<Ability> { ability };
-        glitch.Mods.Add(link);
+        CardModificationInfo sigilMod = new CardModificationInfo();
+        sigilMod.abilities = new List<Ability> { ability };
+        glitch.Mods.Add(sigilMod);
         // 破碎只写在数据上，战斗里才生效。
-        CardModificationInfo corruptedLink = new CardModificationInfo();
-        corruptedLink.specialAbilities = new List<SpecialTriggeredAbility> { SigilDefinitions.Corrupted };
-        glitch.Mods.Add(corruptedLink);
+        CardModificationInfo corruptedMod = new CardModificationInfo();
+        corruptedMod.specialAbilities = new List<SpecialTriggeredAbility> { SigilDefinitions.Corrupted };
+        glitch.Mods.Add(corruptedMod);
 
         // If either texture is missing, the base card's portrait for that view is kept.
         Texture2D glitchArt = CardDefinitions.LoadTexture("GlitchCard.png");

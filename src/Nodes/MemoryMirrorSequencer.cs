@@ -26,7 +26,7 @@ internal class MemoryMirrorSequencer : BloodHornChoiceSequencer
         // The roll is 0, 1 or 2 with equal chance. An Ouroboros forces 1.
         int roll = Random.Range(0, 3);
         if (ouroboros) roll = 1;  // 衔尾蛇固定给镜中回响
-        Log("代价=" + ModState.RandomMirrorCostName(roll) + (ouroboros ? "（衔尾蛇特判）" : ""));
+        Log("代价=" + ModState.MirrorCostName(roll) + (ouroboros ? "（衔尾蛇特判）" : ""));
 
         if (roll == 0)
         {
@@ -142,7 +142,7 @@ internal class MemoryMirrorSequencer : BloodHornChoiceSequencer
 
         // a and b keep their identities. After the swap, their descriptions show the exchanged
         // stats.
-        ModState.SwapEverything(a, b);
+        ModState.SwapStatsAndSigils(a, b);
         SaveManager.SaveToFile(true);
         Log("交换后 " + ModState.Describe(a) + " / " + ModState.Describe(b));
 
